@@ -54,8 +54,8 @@ internal sealed class PreviewProfile
         string target = Path.Combine(DrivePath(parent), ProfileFolder);
         CheckDirectory(parent);
         // Returns null when the chosen parent already holds the current profile, so callers can
-        // treat null as nothing to do.
-        if (string.Equals(current, target, StringComparison.OrdinalIgnoreCase)) return null;
+        // treat null as nothing to do; an earlier pending move is dropped with it.
+        if (string.Equals(current, target, StringComparison.OrdinalIgnoreCase)) { File.Delete(pendingFile); return null; }
         if (target.Length > MaximumProfilePathLength)
             throw new IOException("所选目录太深，游戏缓存可能无法打开。请选择更靠近 C 盘或 D 盘根目录的文件夹。");
         // Refusing nesting in either direction keeps the copy out of its own output, and an
@@ -105,12 +105,15 @@ internal sealed class PreviewProfile
             Directory.CreateDirectory(staging);
             if (Directory.Exists(current)) CopyDirectory(current, staging);
             Directory.Move(staging, target);
-            // Cleared straight after the move so the finally block never deletes the committed
-            // profile.
-            staging = null;
             // The location is written before the record is deleted; if the process stops between
             // the two, the next call finds current equal to target and only deletes the record.
-            WriteAtomically(locationFile, target);
+            // If the write fails, the copy goes back to staging so the finally removes it and the
+            // next call can try again.
+            try { WriteAtomically(locationFile, target); }
+            catch { Directory.Move(target, staging); throw; }
+            // Cleared once the location is recorded so the finally block never deletes the
+            // committed profile.
+            staging = null;
             File.Delete(pendingFile);
             return "试玩资料已迁移，原目录已保留。可在安装位置查看当前目录。";
         }
