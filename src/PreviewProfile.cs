@@ -136,13 +136,13 @@ internal sealed class PreviewProfile
     {
         // Cleanup runs only for a full C or D path with the staging prefix that still exists;
         // deletion errors are ignored so the original result stands.
-        string parent = DrivePath(staging);
-        if (!string.Equals(staging, parent, StringComparison.OrdinalIgnoreCase) ||
-            !Path.GetFileName(parent).StartsWith(".p-", StringComparison.Ordinal) || !Directory.Exists(parent)) return;
+        string full = DrivePath(staging);
+        if (!string.Equals(staging, full, StringComparison.OrdinalIgnoreCase) ||
+            !Path.GetFileName(full).StartsWith(".p-", StringComparison.Ordinal) || !Directory.Exists(full)) return;
         try
         {
-            CheckDirectory(parent);
-            Directory.Delete(parent, true);
+            CheckDirectory(full);
+            Directory.Delete(full, true);
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
