@@ -108,7 +108,7 @@ sealed class PreviewUpdates {
         string installer = Path.Combine(stage, "apply.ps1");
         // The package location depends only on the verified version; its length limit comes from
         // the signed byte count.
-        Uri package = new Uri("https://updates.example/download/windows-light/SOLNETIA-Windows-Light-Preview-" + offer.Version + "-x64.zip");
+        Uri package = new Uri(Feed + "SOLNETIA-Windows-Light-Preview-" + offer.Version + "-x64.zip");
         // CreateNew makes the call fail if the archive file already exists, instead of overwriting
         // it.
         using (FileStream output = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None, 32768, true))
