@@ -262,12 +262,12 @@ sealed class PreparedPreviewUpdate {
         string script = Path.Combine(stage, "apply.ps1");
         string powershell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell\\v1.0\\powershell.exe");
         using (Process parent = Process.GetCurrentProcess()) {
-            ProcessStartInfo arguments = new ProcessStartInfo(powershell,
+            ProcessStartInfo startInfo = new ProcessStartInfo(powershell,
                 "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + Quote(script)
                 + " -Root " + Quote(target) + " -Stage " + Quote(stage)
                 + " -InstalledVersion " + Quote(current.ToString()) + " -ParentPid " + parent.Id.ToString(CultureInfo.InvariantCulture));
-            arguments.UseShellExecute = false; arguments.CreateNoWindow = true; arguments.WorkingDirectory = target;
-            using (Process installer = Process.Start(arguments)) {
+            startInfo.UseShellExecute = false; startInfo.CreateNoWindow = true; startInfo.WorkingDirectory = target;
+            using (Process installer = Process.Start(startInfo)) {
                 if (installer == null) throw new IOException("Preview installer could not start.");
                 DateTime deadline = DateTime.UtcNow.AddSeconds(15);
                 while (!File.Exists(Path.Combine(stage, "ready"))) {
