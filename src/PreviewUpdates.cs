@@ -276,7 +276,7 @@ sealed class PreparedPreviewUpdate {
                 }
                 // CreateNew makes this fail if an "apply" file already exists; the empty file
                 // itself is the signal.
-                using (var approved = File.Open(Path.Combine(stage, "apply"), FileMode.CreateNew, FileAccess.Write, FileShare.Read)) { }
+                using (File.Open(Path.Combine(stage, "apply"), FileMode.CreateNew, FileAccess.Write, FileShare.Read)) { }
             }
         }
     }
