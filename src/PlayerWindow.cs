@@ -258,18 +258,15 @@ internal sealed class PlayerWindow : Form
 
             if (action == "solnetia-preview-storage")
             {
-                string selected = null;
-                if (selected == null)
+                string selected;
+                using (var dialog = new FolderBrowserDialog())
                 {
-                    using (var dialog = new FolderBrowserDialog())
-                    {
-                        string current = previewProfile.CurrentPath;
-                        dialog.Description = "请选择 C 盘或 D 盘上的文件夹。当前试玩资料：" + current;
-                        dialog.SelectedPath = Path.GetDirectoryName(current);
-                        dialog.ShowNewFolderButton = true;
-                        if (dialog.ShowDialog(this) != DialogResult.OK) { return; }
-                        selected = dialog.SelectedPath;
-                    }
+                    string current = previewProfile.CurrentPath;
+                    dialog.Description = "请选择 C 盘或 D 盘上的文件夹。当前试玩资料：" + current;
+                    dialog.SelectedPath = Path.GetDirectoryName(current);
+                    dialog.ShowNewFolderButton = true;
+                    if (dialog.ShowDialog(this) != DialogResult.OK) { return; }
+                    selected = dialog.SelectedPath;
                 }
 
                 string notice = previewProfile.ScheduleMove(selected, core.BrowserProcessId);
