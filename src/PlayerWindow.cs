@@ -90,7 +90,7 @@ internal sealed class PlayerWindow : Form
             if (previewProfile.HasPendingMove)
             {
                 SetStatus("正在迁移试玩资料…", false);
-                this.storageNotice = await Task.Run(delegate { return previewProfile.ApplyPending(); });
+                storageNotice = await Task.Run(delegate { return previewProfile.ApplyPending(); });
                 if (IsDisposed) { return; }
             }
             string userDataPath = previewProfile.CurrentPath;
